@@ -59,7 +59,7 @@ namespace HotbarReturn
                 ready = true;
                 Logger.LogInfo("Hotbar Return is ready for numbered hotbar slots 1–8.");
             }
-            catch (Exception error) { harmony.UnpatchSelf(); Logger.LogError("Hotbar Return could not start. " + error); }
+            catch (Exception error) { harmony.UnpatchAll(Id); Logger.LogError("Hotbar Return could not start. " + error); }
         }
 
         /// <summary>
