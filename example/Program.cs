@@ -2,7 +2,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using UnityEngine;
 using UnityEngine.UI;
 
 Host.Start(Directory.CreateTempSubdirectory("hotbarreturn").FullName);
