@@ -42,7 +42,10 @@ public static class Host
         Inventory inventory = Player.m_localPlayer.GetInventory();
         for (int y = 0; y < 4; y++)
             for (int x = 0; x < 8; x++)
-                if (carried?.GetItemAt(x, y) != null) inventory.AddItem(carried.GetItemAt(x, y).Clone(), new Vector2i(x, y));
+            {
+                ItemDrop.ItemData item = carried?.GetItemAt(x, y);
+                if (item != null) inventory.AddItem(item.Clone(), item.m_gridPos);
+            }
         return inventory;
     }
 
