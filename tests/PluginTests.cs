@@ -183,8 +183,9 @@ public class PluginTests
         File.WriteAllLines(Host.ReservationsFile(), new[] { kept, "0\t" + token + "\t0\tStone", "1\t" + token + "\t0\tWood", "2\t" + token + "\t0", "3\tnot-a-token\t0\tWood",
             "4\t" + token + "\t-1\tWood", "5\t" + token + "\t0\t", "8\t" + token + "\t0\tWood", noIcon });
         DropSlot(inventory, 7);
-        Assert.Equal(new[] { kept, noIcon }, Host.Reservations().Take(2));
-        Assert.Equal(3, Host.Reservations().Length);
+        string[] lines = Host.Reservations();
+        Assert.Equal(new[] { kept, noIcon }, lines.Take(2));
+        Assert.Equal(3, lines.Length);
         Host.UpdateBar(Host.Bar);
         Assert.True(GhostShown(Host.Bar, 0));
         Assert.False(GhostShown(Host.Bar, 6));
