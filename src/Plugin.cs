@@ -65,7 +65,7 @@ namespace HotbarReturn
         /// <summary>
         /// All hooks stay inert unless Awake finished.
         /// </summary>
-        static bool IsLocal(Inventory inventory) { return ready && (bool)Player.m_localPlayer && inventory == ((Humanoid)Player.m_localPlayer).GetInventory(); }
+        static bool IsLocal(Inventory inventory) { return ready && Player.m_localPlayer && inventory == Player.m_localPlayer.GetInventory(); }
         /// <summary>
         /// Row 0, columns limited to both 8 and the inventory width.
         /// </summary>
@@ -132,7 +132,7 @@ namespace HotbarReturn
                 // Writing to a temporary file and then swapping it in means a failed write leaves
                 // the previous file whole.
                 string temp = activeFile + ".tmp";
-                File.WriteAllLines(temp, lines.ToArray());
+                File.WriteAllLines(temp, lines);
                 if (File.Exists(activeFile)) File.Replace(temp, activeFile, null);
                 else File.Move(temp, activeFile);
             }
@@ -202,7 +202,7 @@ namespace HotbarReturn
                 // A reservation needs a successful drop, a captured spawn, and a slot that is now
                 // empty.
                 if (!__result || __state == null || !__state.Spawn || __state.Inventory.GetItemAt(__state.Slot, 0) != null) return;
-                ZNetView view = ((Component)__state.Spawn).GetComponent<ZNetView>();
+                ZNetView view = __state.Spawn.GetComponent<ZNetView>();
                 // Only the owner may write the token to the ZDO.
                 if (!view || !view.IsValid() || !view.IsOwner()) return;
                 string token = Guid.NewGuid().ToString("N");
@@ -211,7 +211,7 @@ namespace HotbarReturn
                 ItemDrop.ItemData item = __state.Spawn.m_itemData;
                 // Replacing an existing reservation does not raise the count again.
                 if (Reserved[__state.Slot] == null) reservationCount++;
-                Reserved[__state.Slot] = new Reservation { DropToken = token, Prefab = Utils.GetPrefabName(((Component)__state.Spawn).gameObject), Variant = item.m_variant, Icon = item.GetIcon(), GroundItem = item };
+                Reserved[__state.Slot] = new Reservation { DropToken = token, Prefab = Utils.GetPrefabName(__state.Spawn.gameObject), Variant = item.m_variant, Icon = item.GetIcon(), GroundItem = item };
                 Save();
             }
 
@@ -234,7 +234,7 @@ namespace HotbarReturn
             /// </summary>
             static void Postfix(ItemDrop __instance, ZNetView ___m_nview)
             {
-                if (!Player.m_localPlayer || !SelectInventory(((Humanoid)Player.m_localPlayer).GetInventory()) || reservationCount == 0 || !___m_nview || !___m_nview.IsValid()) return;
+                if (!Player.m_localPlayer || !SelectInventory(Player.m_localPlayer.GetInventory()) || reservationCount == 0 || !___m_nview || !___m_nview.IsValid()) return;
                 string token = ___m_nview.GetZDO().GetString(DropKey, string.Empty);
                 if (token.Length == 0) return;
                 for (int slot = 0; slot < Slots; slot++)
@@ -368,7 +368,7 @@ namespace HotbarReturn
             /// <summary>
             /// Only the bar with this name gets ghosts. Every other HotkeyBar is left unchanged.
             /// </summary>
-            static bool IsNumberedBar(HotkeyBar bar) { return ((UnityEngine.Object)bar).name == "HotKeyBar"; }
+            static bool IsNumberedBar(HotkeyBar bar) { return bar.name == "HotKeyBar"; }
             /// <summary>
             /// Returns one past the highest reserved slot at or above count. For example, count 3
             /// with slot 5 reserved gives 6, so the bar builds elements for the empty slots.
@@ -376,7 +376,7 @@ namespace HotbarReturn
             static int ExtendToReservedSlot(int count, HotkeyBar bar)
             {
                 if (!IsNumberedBar(bar) || !Player.m_localPlayer) return count;
-                Inventory inventory = ((Humanoid)Player.m_localPlayer).GetInventory();
+                Inventory inventory = Player.m_localPlayer.GetInventory();
                 if (!SelectInventory(inventory) || reservationCount == 0) return count;
                 for (int slot = Math.Min(Slots, inventory.GetWidth()) - 1; slot >= count; slot--) if (Reserved[slot] != null) return slot + 1;
                 return count;
@@ -390,8 +390,8 @@ namespace HotbarReturn
             [HarmonyPriority(Priority.Last)]
             static void Postfix(HotkeyBar __instance, Player __0)
             {
-                if (!IsNumberedBar(__instance) || !__0 || __0 != Player.m_localPlayer || ((Character)__0).IsDead()) return;
-                Inventory inventory = ((Humanoid)__0).GetInventory();
+                if (!IsNumberedBar(__instance) || !__0 || __0 != Player.m_localPlayer || __0.IsDead()) return;
+                Inventory inventory = __0.GetInventory();
                 if (!SelectInventory(inventory)) return;
                 IList elements = (IList)BarElements.GetValue(__instance);
                 for (int slot = 0; slot < Math.Min(Slots, elements.Count); slot++)
