@@ -100,12 +100,10 @@ namespace HotbarReturn
                     foreach (string line in File.ReadLines(file))
                     {
                         string[] fields = line.Split('\t');
-                        int slot, variant;
-                        Guid token;
                         // Lines are skipped unless they have four tab fields, a compact GUID, a
                         // slot in 0–7, a non-negative variant, and a prefab name. The first line
                         // wins for a slot, and slots already holding an item are dropped.
-                        if (fields.Length == 4 && int.TryParse(fields[0], out slot) && Guid.TryParseExact(fields[1], "N", out token) && int.TryParse(fields[2], out variant)
+                        if (fields.Length == 4 && int.TryParse(fields[0], out int slot) && Guid.TryParseExact(fields[1], "N", out _) && int.TryParse(fields[2], out int variant)
                             && slot >= 0 && slot < Slots && variant >= 0 && fields[3].Length != 0 && Reserved[slot] == null && inventory.GetItemAt(slot, 0) == null)
                         {
                             Reserved[slot] = new Reservation { DropToken = fields[1], Variant = variant, Prefab = fields[3] };
@@ -261,15 +259,14 @@ namespace HotbarReturn
         {
             static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> source)
             {
-                var emptySlot = ReplaceCalls(source, EmptySlot, AccessTools.Method(typeof(AddPickup), nameof(GetPlacement)), true, 2);
-                return ReplaceCalls(emptySlot, FreeStack, AccessTools.Method(typeof(AddPickup), nameof(GetStack)), true, 1);
+                return ReplaceCalls(ReplaceCalls(source, EmptySlot, AccessTools.Method(typeof(AddPickup), nameof(GetPlacement)), true, 2), FreeStack, AccessTools.Method(typeof(AddPickup), nameof(GetStack)), true, 1);
             }
             // A returning item goes straight to its reserved empty slot. Anything else falls
             // through to the normal search.
-            static Vector2i GetPlacement(Inventory inventory, bool topFirst, ItemDrop.ItemData item) { int slot; return IsEmptyReturnSlot(inventory, item, out slot) ? new Vector2i(slot, 0) : findEmptySlot(inventory, topFirst); }
+            static Vector2i GetPlacement(Inventory inventory, bool topFirst, ItemDrop.ItemData item) { return IsEmptyReturnSlot(inventory, item, out int slot) ? new Vector2i(slot, 0) : findEmptySlot(inventory, topFirst); }
             // Returning null for a returning item keeps it from merging into an existing stack, so
             // it lands back in its own slot.
-            static ItemDrop.ItemData GetStack(Inventory inventory, string name, int quality, float worldLevel, ItemDrop.ItemData item) { int slot; return IsEmptyReturnSlot(inventory, item, out slot) ? null : findFreeStack(inventory, name, quality, worldLevel); }
+            static ItemDrop.ItemData GetStack(Inventory inventory, string name, int quality, float worldLevel, ItemDrop.ItemData item) { return IsEmptyReturnSlot(inventory, item, out _) ? null : findFreeStack(inventory, name, quality, worldLevel); }
 
             // Runs last and clears only when the item really sits in its reserved cell. If another
             // patch put it elsewhere, the reservation stays.
