@@ -29,6 +29,6 @@ public class ZDO
 {
     readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
     public void Set(string name, object value) { m_values[name] = value; }
-    public string GetString(string name, string defaultValue = "") { object value; return m_values.TryGetValue(name, out value) ? (string)value : defaultValue; }
+    public string GetString(string name, string defaultValue = "") { return m_values.TryGetValue(name, out object value) ? (string)value : defaultValue; }
     public int GetInt(string name) { return (int)m_values[name]; }
 }
